@@ -64,5 +64,48 @@ namespace ServiceChk.Tests
         {
             Assert.StartsWith("Could not find a part of the path", Start("src", logFolder: false).Output);
         }
+
+        [Theory]
+        [InlineData("6.0", "OSは、Windows Vistaです。チェックはしません。")]
+        [InlineData("5.1", "OSは、Windows 7より前です。チェックはしません。")]
+        public void OsBeforeWindows7LeavesTheServiceAlone(string winver, string message)
+        {
+            var run = Start("stubs", winver, "MSSQLSERVER Stopped");
+            Assert.Equal(message + "\n", run.Output);
+            Assert.Equal(new[] { Begin, message, End }, run.Log);
+            Assert.Equal("MSSQLSERVER Stopped", run.Services);
+        }
+
+        [Fact]
+        public void StartsAStoppedService()
+        {
+            var run = Start("stubs", "6.1", "MSSQLSERVER Stopped");
+            Assert.Equal("OSは、Windows 7以降です。\nService=\"MSSQLSERVER\" Current Stat=Stopped\nService=\"MSSQLSERVER\" Changed Stat=Running\n", run.Output);
+            Assert.Equal(new[] { "Service=\"MSSQLSERVER\" Changed Stat=Runningしました。", End }, run.Log.Skip(3));
+            Assert.Equal("MSSQLSERVER Running", run.Services);
+        }
+
+        [Theory]
+        [InlineData("MSSQLSERVER Paused CanPauseAndContinue", "MSSQLSERVER Running CanPauseAndContinue")]
+        [InlineData("MSSQLSERVER Paused", "MSSQLSERVER Paused")]
+        [InlineData("MSSQLSERVER Running", "MSSQLSERVER Running")]
+        [InlineData("MSSQLSERVER StartPending", "MSSQLSERVER StartPending")]
+        public void ContinuesOnlyAPausedServiceThatAcceptsIt(string before, string after)
+        {
+            var run = Start("stubs", "10.0", before);
+            Assert.Equal(after, run.Services);
+            Assert.Equal(before != after, run.Output.Contains("Changed Stat=Running"));
+            Assert.Equal(before != after ? 5 : 4, run.Log.Length);
+            Assert.Equal("OSは、Windows 10以降です。", run.Log[1]);
+            Assert.Equal(End, run.Log.Last());
+        }
+
+        [Fact]
+        public void MissingServicePrintsTheMessageAndLogsNoEnd()
+        {
+            var run = Start("stubs", "6.1", "OTHER Stopped");
+            Assert.EndsWith("Service MSSQLSERVER was not found on computer '.'.\n", run.Output);
+            Assert.Equal(new[] { Begin, "OSは、Windows 7以降です。" }, run.Log);
+        }
     }
 }
