@@ -48,6 +48,7 @@ namespace ServiceChk.Tests
                 Assert.Matches(@"^\d{4}年\d{1,2}月\d{2}日 \d{2}:\d{2}:\d{2} - ", line);
             }
             string after = winver == null ? null : File.ReadAllText(Path.Combine(dir, "services.txt")).Trim();
+            Directory.Delete(dir, true);
             return (output, lines.Select(line => line.Substring(line.IndexOf(" - ") + 3)).ToArray(), after);
         }
 
