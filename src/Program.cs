@@ -68,9 +68,9 @@ namespace ServiceChk
                     {
                         case ServiceControllerStatus.Stopped:
                             sc.Start();
-                            // WaitForStatus has no timeout here, so the program blocks until the
-                            // service reports Running.
-                            sc.WaitForStatus(ServiceControllerStatus.Running);
+                            // WaitForStatus waits a minute at most for the service to report Running;
+                            // past that its timeout exception ends the check.
+                            sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(1));
                             System.Console.WriteLine(string.Format("Service=\"{0}\" Changed Stat={1}", ServiceName, sc.Status.ToString()));
                             // The log records "Running" as a literal, not the re-read status shown
                             // on the console.
@@ -84,7 +84,7 @@ namespace ServiceChk
                             if (sc.CanPauseAndContinue)
                             {
                                 sc.Continue();
-                                sc.WaitForStatus(ServiceControllerStatus.Running);
+                                sc.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromMinutes(1));
                                 System.Console.WriteLine(string.Format("Service=\"{0}\" Changed Stat={1}", ServiceName, sc.Status.ToString()));
                                 ErrLog(string.Format("Service=\"{0}\" Changed Stat={1}しました。", ServiceName, "Running"));
                             }

@@ -1,5 +1,6 @@
 // Stand-in for Windows' service control manager: services.txt of the working folder holds a line a
-// service, "NAME STATUS", then "CanPauseAndContinue" where the service takes Continue.
+// service, "NAME STATUS", then "CanPauseAndContinue" where the service takes Continue and "Fails" where
+// it falls back to its status after Start or Continue.
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -49,10 +50,15 @@ namespace System.ServiceProcess
             Run(ServiceControllerStatus.Paused, "continue");
         }
 
-        public void WaitForStatus(ServiceControllerStatus desiredStatus)
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
         {
+            DateTime end = DateTime.Now + timeout;
             while (Status != desiredStatus)
             {
+                if (end < DateTime.Now)
+                {
+                    throw new TimeoutException(string.Format("Service {0} did not reach {1} in time.", name, desiredStatus));
+                }
                 Thread.Sleep(100);
             }
         }
@@ -67,7 +73,8 @@ namespace System.ServiceProcess
             return fields;
         }
 
-        // Turns the service Running from the one status the command accepts, and writes the file back.
+        // Turns the service Running from the one status the command accepts, unless it fails, and writes the
+        // file back.
         private void Run(ServiceControllerStatus from, string command)
         {
             string[] fields = Find();
@@ -75,7 +82,7 @@ namespace System.ServiceProcess
             {
                 throw new InvalidOperationException(string.Format("Cannot {0} service {1} on computer '{2}'.", command, name, machineName));
             }
-            fields[1] = ServiceControllerStatus.Running.ToString();
+            fields[1] = fields.Contains("Fails") ? from.ToString() : ServiceControllerStatus.Running.ToString();
             File.WriteAllLines(Database, File.ReadAllLines(Database).Select(line => line.Split(' ')[0] == name ? string.Join(" ", fields) : line));
         }
     }

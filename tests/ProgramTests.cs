@@ -35,8 +35,11 @@ namespace ServiceChk.Tests
                 info.Environment["LANG"] = "C.UTF-8";
                 using (Process process = Process.Start(info))
                 {
+                    if (!process.WaitForExit(120000))
+                    {
+                        process.Kill();
+                    }
                     output += process.StandardOutput.ReadToEnd();
-                    process.WaitForExit();
                 }
             }
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
@@ -83,6 +86,9 @@ namespace ServiceChk.Tests
             Assert.Equal("OSは、Windows 7以降です。\nService=\"MSSQLSERVER\" Current Stat=Stopped\nService=\"MSSQLSERVER\" Changed Stat=Running\n", run.Output);
             Assert.Equal(new[] { "Service=\"MSSQLSERVER\" Changed Stat=Runningしました。", End }, run.Log.Skip(3));
             Assert.Equal("MSSQLSERVER Running", run.Services);
+            run = Start("stubs", "6.1", "MSSQLSERVER Stopped Fails");
+            Assert.EndsWith("Service MSSQLSERVER did not reach Running in time.\n", run.Output);
+            Assert.DoesNotContain(End, run.Log);
         }
 
         [Theory]
