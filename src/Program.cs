@@ -55,8 +55,7 @@ namespace ServiceChk
                     string ServiceName = "MSSQLSERVER";
                     // "." addresses the local machine.
                     string MachineName = ".";
-                    ServiceController sc;
-                    sc = new ServiceController(ServiceName, MachineName);
+                    ServiceController sc = new ServiceController(ServiceName, MachineName);
                     // Status is read once here; the switch below acts on this snapshot, so a
                     // service in a pending state (StartPending, StopPending, etc.) falls through
                     // with no action.
